@@ -13,13 +13,20 @@ namespace ReworkPro
     /// </summary>
     internal class LocalSettings
     {
-        private string ReworkProDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ReworkPro");
-        private string IniFilePath => System.IO.Path.Combine(ReworkProDirectory, "Settings.ini");
+        private string ReworkProDirectory;
+        private string IniFileName;
+        private string IniFilePath => System.IO.Path.Combine(ReworkProDirectory, IniFileName);
         private FileIniDataParser IniDataParser = new FileIniDataParser();
         private IniData Settings;
 
-        public LocalSettings()
+        public LocalSettings() : this("ReworkPro", "Settings.ini")
         {
+        }
+
+        public LocalSettings(string folder, string fileName)
+        {
+            ReworkProDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), folder);
+            IniFileName = fileName;
             // The directory must exist before the first write, or WriteFile would fail.
             if (!System.IO.Directory.Exists(ReworkProDirectory))
             {

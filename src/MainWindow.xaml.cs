@@ -2,6 +2,7 @@ using Community;
 using IR6500Com;
 using IR6500Com.Entities;
 using Microsoft.EntityFrameworkCore;
+using ReworkPro.DBProfiles;
 using System;
 using System.Collections;
 using System.Collections.Generic;
