@@ -40,18 +40,11 @@ namespace ReworkPro.Tests
         /// </summary>
         public void StartDevice(string mode, params string[] arguments)
         {
-            string simulator = Path.Combine(AppContext.BaseDirectory, "DeviceSim.dll");
-            var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-            start.ArgumentList.Add(simulator);
-            start.ArgumentList.Add(mode);
-            start.ArgumentList.Add(DeviceEnd);
-            foreach (string argument in arguments)
-                start.ArgumentList.Add(argument);
-            _device = Process.Start(start)!;
-            // The stand-in says one line once its end is open.
-            var ready = _device.StandardOutput.ReadLineAsync();
-            if (!ready.Wait(10000) || ready.Result == null)
-                throw new InvalidOperationException("DeviceSim did not start.");
+            var all = new string[arguments.Length + 2];
+            all[0] = mode;
+            all[1] = DeviceEnd;
+            arguments.CopyTo(all, 2);
+            _device = StandIn.Start("DeviceSim.dll", all);
         }
 
         /// <summary>
@@ -86,6 +79,29 @@ namespace ReworkPro.Tests
         public void Dispose()
         {
             Unplug();
+        }
+    }
+
+    internal static class StandIn
+    {
+        /// <summary>
+        /// Runs a stand-in from the test output folder and waits for the one line it says once
+        /// it is ready.
+        /// </summary>
+        public static Process Start(string assembly, params string[] arguments)
+        {
+            var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, assembly));
+            foreach (string argument in arguments)
+                start.ArgumentList.Add(argument);
+            var process = Process.Start(start)!;
+            var ready = process.StandardOutput.ReadLineAsync();
+            if (!ready.Wait(10000) || ready.Result == null)
+            {
+                process.Kill(true);
+                throw new InvalidOperationException(assembly + " did not start.");
+            }
+            return process;
         }
     }
 

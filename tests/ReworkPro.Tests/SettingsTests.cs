@@ -3,6 +3,7 @@ using Xunit;
 
 namespace ReworkPro.Tests
 {
+    [Collection("Settings file")]
     public class SettingsTests
     {
         private static string SettingsFile => Path.Combine(TestEnvironment.ReworkProFolder, "Settings.ini");
