@@ -485,6 +485,9 @@ namespace ReworkPro
                 {
                     lock (_lockObj)
                     {
+                        // The stream goes first: Close flushes, and a flush waits forever for
+                        // bytes that a board gone from the port never takes.
+                        try { _serialPort?.BaseStream.Dispose(); } catch { }
                         try { _serialPort?.Close(); } catch { }
                         try { _serialPort?.Dispose(); } catch { }
                         _serialPort = null;
@@ -741,10 +744,10 @@ namespace ReworkPro
             if (_disposed)
                 return;
 
-            // The flag is set before Disconnect, so Connect can no longer run. Disconnect still
-            // works because it only checks the flag on entry.
-            _disposed = true;
+            // Disconnect runs before the flag is set, because it returns at once on a disposed
+            // instance. After the flag Connect can no longer run.
             Disconnect();
+            _disposed = true;
         }
 
         internal void StartAutoTune(int targetTemperature)

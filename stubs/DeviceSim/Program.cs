@@ -4,7 +4,9 @@
 // program. Join it to the program with a socat pty pair, for example
 //   socat pty,raw,echo=0,link=/tmp/st0 pty,raw,echo=0,link=/tmp/st1
 //   dotnet run --project stubs/DeviceSim -- station /tmp/st1
-// and connect the program to /tmp/st0.
+// and connect the program to /tmp/st0. "board" plays the thermocouple bed controller board
+// (firmware version 1.3.2 unless given), answering STATUS on a newline protocol:
+//   dotnet run --project stubs/DeviceSim -- board /tmp/st1 [version]
 using System;
 using System.Threading;
 
@@ -23,7 +25,14 @@ namespace DeviceSim
                 return 0;
             }
 
+            if (args.Length >= 2 && args[0] == "board")
+            {
+                new Board(args[1], args.Length > 2 ? args[2] : "1.3.2").Run(CancellationToken.None);
+                return 0;
+            }
+
             Console.Error.WriteLine("usage: DeviceSim station PORT [topAddress] [bottomAddress]");
+            Console.Error.WriteLine("       DeviceSim board PORT [version]");
             return 2;
         }
     }

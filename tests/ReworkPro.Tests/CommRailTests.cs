@@ -73,11 +73,12 @@ namespace ReworkPro.Tests
                 // From 25 °C at 5 °C/s, 45 °C is reached after 4 s; the poll adds up to a second.
                 Assert.InRange(started.Elapsed.TotalSeconds, 3.5, 6.5);
 
+                // The first sample after Pause may have read the set point before it; the two
+                // after that are both held.
                 rail.Pause();
-                Assert.True(Wait.Until(() => rail.SetPointHistory.Count > 0 && rail.SetPointHistory[^1] == rail.CurrentSetPoint, 1500));
                 int count = rail.SetPointHistory.Count;
-                Assert.True(Wait.Until(() => rail.SetPointHistory.Count >= count + 2, 4000));
-                Assert.Equal(rail.SetPointHistory[count], rail.SetPointHistory[count + 1]);
+                Assert.True(Wait.Until(() => rail.TemperatureHistory.Count >= count + 3, 6000));
+                Assert.Equal(rail.SetPointHistory[count + 1], rail.SetPointHistory[count + 2]);
                 Assert.True(rail.IsRunning);
 
                 decimal held = rail.CurrentSetPoint;

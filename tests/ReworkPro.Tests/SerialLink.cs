@@ -54,6 +54,10 @@ namespace ReworkPro.Tests
         {
             Stop(ref _device);
             Stop(ref _socat);
+            // A killed socat leaves its links behind, and a later pty may take the number they
+            // point to.
+            File.Delete(ProgramEnd);
+            File.Delete(DeviceEnd);
         }
 
         public void PlugIn(string mode, params string[] arguments)
