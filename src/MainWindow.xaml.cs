@@ -150,6 +150,40 @@ namespace ReworkPro
         {
             this.Title = $"Rework Pro version {FetchCurrentVersion()}";
             ReworkMasterTab?.Initialize();
+
+            ProfileDataGrid.ItemsSource = ProfileSteps;
+            ReloadStoredProfiles();
+
+            // The choices that Window_Closing and Window_StateChanged saved.
+            ShowTemperatureBox.IsChecked = Settings.LoadGraphTemperature();
+            ShowSetPointBox.IsChecked = Settings.LoadGraphSetPoint();
+            ShowPowerBox.IsChecked = Settings.LoadGraphPower();
+            ProfileCheckbox.IsChecked = Settings.LoadGraphProfile();
+            ShowBedTempBox.IsChecked = Settings.LoadGraphBedTemp();
+            EventsCheckbox.IsChecked = Settings.LoadGraphEvents();
+            HourlyRateBox.Text = Settings.GetHourlyRate().ToString();
+            if (Settings.LoadMainWindowState())
+                WindowState = WindowState.Maximized;
+            LoadComPortList();
+            string savedPort = Settings.LoadComPort() ?? "";
+            PortBox.SelectedItem = PortBox.Items.Cast<ComboBoxItem>().FirstOrDefault(item => (string)item.Content == savedPort);
+            ZoneAAddressBox.Text = Rail.TopHeaterAddress;
+            ZoneBAddressBox.Text = Rail.BottomHeaterAddress;
+
+            StartTimers();
+
+            if (!Settings.LicenseAgreed())
+            {
+                var licenseWindow = new LicenseWindow() { Owner = this };
+                if (licenseWindow.ShowDialog() != true)
+                {
+                    System.Windows.Application.Current.Shutdown();
+                    return;
+                }
+                Settings.SetLicenseAgreed();
+                Settings.Save();
+            }
+
             ActivateProduct();
         }
 
@@ -1241,6 +1275,48 @@ namespace ReworkPro
             {
                 MessageBox.Show(this, "Error opening port: " + ex.Message, "Machine connection error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+
+            if (Rail.IsOpen() && BedController == null)
+                ConnectBedController();
+        }
+
+        /// <summary>
+        /// Attaches the bed controller board: first on the port and speed it was last found at,
+        /// else on the first port where one answers. Without a board every bed job stays off.
+        /// </summary>
+        private void ConnectBedController()
+        {
+            string? port = Settings.GetReworkTCPort();
+            int speed = int.TryParse(Settings.GetReworkTCBaudrate(), out int savedSpeed) ? savedSpeed : 115200;
+            ReworkTC? board = null;
+            if (!string.IsNullOrEmpty(port))
+            {
+                try { board = new ReworkTC(port, speed); }
+                catch (Exception ex) { Logger.Info($"No bed controller on the saved port {port}: {ex.Message}"); }
+            }
+
+            if (board == null)
+            {
+                port = BluetoothSerialFinder.FindEsp32Port();
+                speed = BluetoothSerialFinder.SelectedSpeed;
+                if (port != null)
+                {
+                    try { board = new ReworkTC(port, speed); }
+                    catch (Exception ex) { Logger.Info($"The bed controller on {port} did not connect: {ex.Message}"); }
+                }
+            }
+
+            if (board == null || port == null)
+            {
+                Logger.Info("No bed controller found; the bed jobs stay off.");
+                return;
+            }
+
+            BedController = board;
+            ReworkTCTab.SetController(board);
+            Settings.SetReworkTCPort(port);
+            Settings.SetReworkTCBaudrate(speed.ToString());
+            Settings.Save();
         }
 
         private void OnConnectionRestored()

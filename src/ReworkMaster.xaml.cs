@@ -452,6 +452,22 @@ namespace ReworkPro
 
         private void PauseButton_Click(object sender, RoutedEventArgs e)
         {
+            if (!_isRunning)
+                return;
+
+            // Paused, the process clock stands still and the boards hold their set points; a
+            // second press lets the clock run on from where it stopped.
+            if (!_processTimer.IsEnabled)
+            {
+                _processStopwatch.Start();
+                _processTimer.Start();
+                if (StatusText != null)
+                    StatusText.Text = "Process resumed";
+                return;
+            }
+
+            _processTimer.Stop();
+            _processStopwatch.Stop();
             foreach (var device in _devices)
             {
                 device.Pause();
