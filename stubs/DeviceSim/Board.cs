@@ -52,19 +52,7 @@ namespace DeviceSim
             port.Open();
             Console.WriteLine($"board on {_portName}");
 
-            var simulation = new Thread(() =>
-            {
-                var last = DateTime.UtcNow;
-                while (!token.IsCancellationRequested)
-                {
-                    Thread.Sleep(100);
-                    var now = DateTime.UtcNow;
-                    lock (_lock)
-                        Advance((now - last).TotalSeconds);
-                    last = now;
-                }
-            }) { IsBackground = true };
-            simulation.Start();
+            Program.StartSimulation(_lock, Advance, token);
 
             while (!token.IsCancellationRequested)
             {

@@ -35,5 +35,25 @@ namespace DeviceSim
             Console.Error.WriteLine("       DeviceSim board PORT [version]");
             return 2;
         }
+
+        /// <summary>
+        /// Advances a device's model every 100 ms by the seconds that passed, under its lock, on a
+        /// background thread.
+        /// </summary>
+        public static void StartSimulation(object gate, Action<double> advance, CancellationToken token)
+        {
+            new Thread(() =>
+            {
+                var last = DateTime.UtcNow;
+                while (!token.IsCancellationRequested)
+                {
+                    Thread.Sleep(100);
+                    var now = DateTime.UtcNow;
+                    lock (gate)
+                        advance((now - last).TotalSeconds);
+                    last = now;
+                }
+            }) { IsBackground = true }.Start();
+        }
     }
 }

@@ -40,22 +40,11 @@ namespace DeviceSim
             port.Open();
             Console.WriteLine($"station on {_portName}");
 
-            var simulation = new Thread(() =>
+            Program.StartSimulation(_lock, seconds =>
             {
-                var last = DateTime.UtcNow;
-                while (!token.IsCancellationRequested)
-                {
-                    Thread.Sleep(100);
-                    var now = DateTime.UtcNow;
-                    lock (_lock)
-                    {
-                        foreach (var controller in _controllers.Values)
-                            controller.Advance((decimal)(now - last).TotalSeconds);
-                    }
-                    last = now;
-                }
-            }) { IsBackground = true };
-            simulation.Start();
+                foreach (var controller in _controllers.Values)
+                    controller.Advance((decimal)seconds);
+            }, token);
 
             var frame = new List<byte>();
             bool inFrame = false;
