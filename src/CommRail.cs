@@ -412,13 +412,13 @@ namespace IR6500Com
                         _serialPort.DiscardInBuffer();
                         _serialPort.Write(request, 0, request.Length);
                         answer = _serialPort.ReadByte();
+                        if (answer == ACK || answer == NAK)
+                            ReceivedPacketsSinceConnected++;
                     }
                 }
                 catch { }
             }
 
-            if (answer == ACK || answer == NAK)
-                ReceivedPacketsSinceConnected++;
             if (answer == ACK)
                 return true;
 
