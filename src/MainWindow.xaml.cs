@@ -40,9 +40,9 @@ namespace ReworkPro
         private DispatcherTimer ReworkTCWatchdog;
         private ProfileStep CurrentStep = null;
 
-        private System.Diagnostics.Stopwatch _processStopwatch;
-        private System.Diagnostics.Stopwatch _stepStopwatch;
-        private System.Diagnostics.Stopwatch _punchClockStopwatch;
+        private System.Diagnostics.Stopwatch _processStopwatch = new System.Diagnostics.Stopwatch();
+        private System.Diagnostics.Stopwatch _stepStopwatch = new System.Diagnostics.Stopwatch();
+        private System.Diagnostics.Stopwatch _punchClockStopwatch = new System.Diagnostics.Stopwatch();
 
         private int CurrentStepTime = 0;
 
@@ -151,6 +151,20 @@ namespace ReworkPro
             this.Title = $"Rework Pro version {FetchCurrentVersion()}";
             ReworkMasterTab?.Initialize();
 
+            if (!Settings.LicenseAgreed())
+            {
+                var licenseWindow = new LicenseWindow() { Owner = this };
+                if (licenseWindow.ShowDialog() != true)
+                {
+                    System.Windows.Application.Current.Shutdown();
+                    return;
+                }
+                Settings.SetLicenseAgreed();
+                Settings.Save();
+            }
+
+            ActivateProduct();
+
             ProfileDataGrid.ItemsSource = ProfileSteps;
             ReloadStoredProfiles();
 
@@ -171,20 +185,6 @@ namespace ReworkPro
             ZoneBAddressBox.Text = Rail.BottomHeaterAddress;
 
             StartTimers();
-
-            if (!Settings.LicenseAgreed())
-            {
-                var licenseWindow = new LicenseWindow() { Owner = this };
-                if (licenseWindow.ShowDialog() != true)
-                {
-                    System.Windows.Application.Current.Shutdown();
-                    return;
-                }
-                Settings.SetLicenseAgreed();
-                Settings.Save();
-            }
-
-            ActivateProduct();
         }
 
         /// <summary>
@@ -1695,8 +1695,8 @@ namespace ReworkPro
                     Dwell = "60",
                     Step = "Cold Start",
                     Ramp = "1",
-                    Temperature = (Rail.CurrentTemperature + 5).ToString(),
-                    BedTemperature = (BedController.CurrentTemperature + 10).ToString()
+                    Temperature = ((int)Rail.CurrentTemperature + 5).ToString(),
+                    BedTemperature = ((int)BedController.CurrentTemperature + 10).ToString()
                 });
         }
 
@@ -1743,7 +1743,7 @@ namespace ReworkPro
 
             if (!PunchclockRunning)
             {
-                PunchclockRunning = true;
+                StartPunchClock();
             }
 
             PlayBeepSound();
@@ -2068,7 +2068,7 @@ namespace ReworkPro
 			
             if (!PunchclockRunning)
             {
-                PunchclockRunning = true;
+                StartPunchClock();
             }
 
             PlayBeepSound();

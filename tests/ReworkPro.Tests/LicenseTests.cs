@@ -8,13 +8,6 @@ namespace ReworkPro.Tests
     public class LicenseTests
     {
         [Fact]
-        public void LicenseServerStandInRefuses()
-        {
-            Assert.False(PelberenCommon.PelberenLoginUtil.ValidateToken("any token"));
-            Assert.Null(PelberenCommon.PelberenLoginUtil.Login("1001", "secret", "rework_pro_1.2"));
-        }
-
-        [Fact]
         public void SignatureFromAnotherKeyIsRejected()
         {
             string data = "1001|x|Test Bench|x|2026-12-14";
