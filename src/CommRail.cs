@@ -237,7 +237,8 @@ namespace IR6500Com
                         }
 
                         consecutiveFailures++;
-                        if (consecutiveFailures >= MAX_CONSECUTIVE_FAILURES)
+                        // A station that never answered since Open is left to the caller's watchdog.
+                        if (consecutiveFailures >= MAX_CONSECUTIVE_FAILURES && ReceivedPacketsSinceConnected > 0)
                         {
                             IsReconnecting = true;
                             await RebuildUntilAnsweredAsync(token);

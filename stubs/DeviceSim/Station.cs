@@ -346,10 +346,11 @@ namespace DeviceSim
                     }
                 }
 
-                // The heater regulates while a program runs or holds; stopped, it cools down.
-                decimal target = _segment != 0 ? _sp : Ambient;
+                // The heater only heats, while a program runs or holds; otherwise it cools down
+                // slowly, never below the ambient temperature.
+                decimal target = _segment != 0 ? Math.Max(_sp, Ambient) : Ambient;
                 _op = _segment != 0 ? Math.Clamp((_sp - _pv) * 10, 0, 100) : 0;
-                decimal lag = _segment != 0 ? 2m : 30m;
+                decimal lag = _segment != 0 && target > _pv ? 2m : 30m;
                 _pv += (target - _pv) * Math.Min(1m, seconds / lag);
             }
         }

@@ -107,7 +107,8 @@ namespace ReworkPro.Tests
             {
                 // The program writes are not answered either, and none of them throws.
                 rail.Start("0");
-                Assert.False(Wait.Until(() => rail.ReceivedPacketsSinceConnected > 0, 2500));
+                // Past three failed polls no rebuild starts: the watchdog reports the silent station.
+                Assert.False(Wait.Until(() => rail.ReceivedPacketsSinceConnected > 0 || rail.IsReconnecting, 5000));
                 Assert.Empty(rail.TemperatureHistory);
             }
             finally
