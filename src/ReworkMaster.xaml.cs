@@ -230,14 +230,10 @@ namespace ReworkPro
                 if (string.Equals(d.BridgeMasterDeviceName, previousName, StringComparison.OrdinalIgnoreCase))
                     d.BridgeMasterDeviceName = newName;
                 
-                // Refresh slave names too
-                for (int i = 0; i < d.BridgeSlaveDeviceNames.Count; i++)
-                {
-                    if (string.Equals(d.BridgeSlaveDeviceNames[i], previousName, StringComparison.OrdinalIgnoreCase))
-                        d.BridgeSlaveDeviceNames[i] = newName;
-                }
-                if (string.Equals(d.BridgeSlaveDeviceName, previousName, StringComparison.OrdinalIgnoreCase))
-                    d.BridgeSlaveDeviceName = newName;
+                // Refresh slave names too; the renamed list keeps every other slave
+                d.BridgeSlaveDeviceNames = d.BridgeSlaveDeviceNames
+                    .Select(name => string.Equals(name, previousName, StringComparison.OrdinalIgnoreCase) ? newName : name)
+                    .ToList();
             }
 
             // Update grid columns
@@ -455,18 +451,17 @@ namespace ReworkPro
             if (!_isRunning)
                 return;
 
-            // Paused, the process clock stands still and the boards hold their set points; a
-            // second press lets the clock run on from where it stopped.
-            if (!_processTimer.IsEnabled)
+            // Paused, the process clock stands still and the boards hold their set points while
+            // the timer keeps bridged slaves in step; a second press lets the clock run on from
+            // where it stopped.
+            if (!_processStopwatch.IsRunning)
             {
                 _processStopwatch.Start();
-                _processTimer.Start();
                 if (StatusText != null)
                     StatusText.Text = "Process resumed";
                 return;
             }
 
-            _processTimer.Stop();
             _processStopwatch.Stop();
             foreach (var device in _devices)
             {
@@ -556,8 +551,9 @@ namespace ReworkPro
             _phase = ProcessPhase.Ramping;
             _profileSteps[0].IsCurrent = true;
             _elapsedProcessTicks = 0;
-            // -1 makes the first tick process second 0.
-            _lastProcessedSecond = -1;
+            // The clock runs on from the last run, so the first tick processes only the
+            // clock's current second.
+            _lastProcessedSecond = (int)_processStopwatch.Elapsed.TotalSeconds - 1;
 
             // The stopwatch is not reset here. A second run continues the same clock unless the
             // timer text was clicked to reset it. Resetting it during a run makes the elapsed
@@ -849,6 +845,13 @@ namespace ReworkPro
         {
             if (!_isRunning || _currentStepIndex < 0 || _currentStepIndex >= _profileSteps.Count)
                 return;
+
+            // Paused, the clock stands still, but the bridged slaves still follow their masters.
+            if (!_processStopwatch.IsRunning)
+            {
+                SyncBridgedDevices(false);
+                return;
+            }
 
             // Truncates elapsed time to whole seconds; the process clock runs on this stopwatch,
             // not on how many times the timer fired.

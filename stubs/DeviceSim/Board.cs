@@ -92,7 +92,10 @@ namespace DeviceSim
                     _enabled = true;
                     break;
                 case "OFF":
+                    // Off ends an auto-tune and a held power too: no power until told again.
                     _enabled = false;
+                    _tuning = false;
+                    _heldPower = null;
                     break;
                 case "SET":
                     if (TryInt(argument, 0, 400, out int setPoint))
