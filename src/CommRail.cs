@@ -26,7 +26,9 @@ namespace IR6500Com
         private const byte NAK = 0x15;
 
         /// <summary>
-        /// Three polls in a row without a reply, about three seconds, start rebuilding the port.
+        /// Three polls in a row without a reply, about three seconds, start rebuilding the port of
+        /// a station that has answered since Open; one that never answered is left to the caller's
+        /// watchdog.
         /// </summary>
         private const int MAX_CONSECUTIVE_FAILURES = 3;
         private const int REPLY_TIMEOUT_MS = 300;
@@ -237,7 +239,6 @@ namespace IR6500Com
                         }
 
                         consecutiveFailures++;
-                        // A station that never answered since Open is left to the caller's watchdog.
                         if (consecutiveFailures >= MAX_CONSECUTIVE_FAILURES && ReceivedPacketsSinceConnected > 0)
                         {
                             IsReconnecting = true;
