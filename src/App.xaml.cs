@@ -45,7 +45,7 @@ namespace ReworkPro
             try
             {
                 var assemblyName = Assembly.GetExecutingAssembly().GetName();
-                errorMessage = $"Unhandled exception in {assemblyName.Name} v{assemblyName.Version}";
+                errorMessage = $"Unhandled exception ({source}) in {assemblyName.Name} v{assemblyName.Version}";
             }
             catch (Exception ex)
             {

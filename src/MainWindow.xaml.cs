@@ -782,8 +782,9 @@ namespace ReworkPro
         {
             DrawAtTop(width - 130, Brushes.DarkGreen, FormatElapsedTime(PunchClockTime), 27, -1);
             // The amount due is hours worked times the hourly rate. For example, 1.5 hours at 40
-            // gives 60.00. A non-integer rate box throws here on every redraw.
-            DrawSmallText(width - 130, Brushes.Indigo, $"DUE ${(PunchClockTime.TotalHours*int.Parse(HourlyRateBox.Text)).ToString("0.00")}");
+            // gives 60.00. A rate box that holds no integer counts as a rate of 0.
+            int.TryParse(HourlyRateBox.Text, out int hourlyRate);
+            DrawSmallText(width - 130, Brushes.Indigo, $"DUE ${(PunchClockTime.TotalHours*hourlyRate).ToString("0.00")}");
         }
 
 
@@ -1382,9 +1383,10 @@ namespace ReworkPro
             Settings.SetGraphProfile(ProfileCheckbox.IsChecked.GetValueOrDefault());
             Settings.SetGraphBedTemp(ShowBedTempBox.IsChecked.GetValueOrDefault());
             Settings.SetGraphEvents(EventsCheckbox.IsChecked.GetValueOrDefault());
-            // The hourly rate box is parsed as an integer, so text that is not an integer throws
-            // while the window is closing.
-            Settings.SetHourlyRate(int.Parse(HourlyRateBox.Text));
+            // The hourly rate box is parsed as an integer. Text that is not an integer keeps the
+            // saved rate.
+            if (int.TryParse(HourlyRateBox.Text, out int hourlyRate))
+                Settings.SetHourlyRate(hourlyRate);
             Settings.Save();
         }
 
@@ -1414,6 +1416,9 @@ namespace ReworkPro
             ExtendedProfile profile = new ExtendedProfile() { Name = ProfileNameBox.Text, Steps = new List<ExtendedProfileStep>() };
 
             FillProfileWithCurrentData(profile);
+            // An invalid step leaves the profile short of the grid's steps, and it is not stored.
+            if (profile.Steps.Count < ProfileSteps.Count)
+                return;
 
             using (ProfileStorage ps = new ProfileStorage())
             {
@@ -1435,8 +1440,8 @@ namespace ReworkPro
             {
                 try
                 {
-                    // Validation stops at the first bad step, but the steps before it are still
-                    // added. The profile is then stored with only that valid prefix.
+                    // Validation stops at the first bad step, so the profile holds only the steps
+                    // before it and the caller does not store it.
                     if (!IsProfileStepValid(i))
                     {
                         MessageBox.Show(this, $"Step {i} is invalid.", "Invalid profile step", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -1625,7 +1630,7 @@ namespace ReworkPro
                 return;
             }
             // A cold start inserts its step into the editable profile itself, so it stays in the
-            // grid and is included in a later Save.
+            // grid and is included in a later Save. A later start replaces it.
             ColdStartHeaters();
 
             lock (CurrentProcessQueue)
@@ -1690,6 +1695,9 @@ namespace ReworkPro
             // The cold-start step warms the heater 5 degrees above its current reading and the bed
             // 10 degrees above its reading, with a 60-second dwell at a ramp of 1. It is used only
             // when the bed controller is version 1.3 or newer.
+            if (this.ProfileSteps[0].Step == "Cold Start")
+                this.ProfileSteps.RemoveAt(0);
+
             this.ProfileSteps.Insert(0,
                 new ProfileStep() {
                     Dwell = "60",
@@ -1921,7 +1929,16 @@ namespace ReworkPro
         {
             using (ProfileStorage ps = new ProfileStorage())
             {
-                var profile = ps.FetchExtendedProfile(StoredProfileBox.Text);
+                ExtendedProfile profile;
+                try
+                {
+                    profile = ps.FetchExtendedProfile(StoredProfileBox.Text);
+                }
+                catch
+                {
+                    MessageBox.Show(this, "Select profile to delete.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 MessageBoxResult result = MessageBox.Show(this, "Remove profile " + profile.Name + "?", "Confirm profile removal", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (result != MessageBoxResult.Yes)
                     return;
@@ -1941,7 +1958,7 @@ namespace ReworkPro
             // The file name is a local time stamp: Process_YYYY-MM-DD_HH.MM.SS followed by ".csv".
             dialog.FileName = "Process_"
                 + DateTime.Now.Year.ToString().PadLeft(4, ' ') + "-" + DateTime.Now.Month.ToString().PadLeft(2, '0') + "-" + DateTime.Now.Day.ToString().PadLeft(2, '0') + "_"
-                + DateTime.Now.Hour.ToString().PadLeft(2, '0') + "." + DateTime.Now.Minute.ToString().PadLeft(2, '0') + "." + DateTime.Now.Second.ToString().PadLeft(2, '0') + "."
+                + DateTime.Now.Hour.ToString().PadLeft(2, '0') + "." + DateTime.Now.Minute.ToString().PadLeft(2, '0') + "." + DateTime.Now.Second.ToString().PadLeft(2, '0')
                 + ".csv";
 
             bool? result = dialog.ShowDialog();
