@@ -90,8 +90,9 @@ namespace ReworkPro
         
         private void Window_Closing(object? sender, CancelEventArgs e)
         {
-            // Stop autotune if window is being closed while autotune is running
-            if (IsAutoTuneRunning && _controller != null)
+            // Stop autotune if window is being closed while autotune is running. Closing through
+            // Start's dialog result hands the run to the caller, which starts it.
+            if (IsAutoTuneRunning && DialogResult != true && _controller != null)
             {
                 _controller.StopAutoTune();
             }

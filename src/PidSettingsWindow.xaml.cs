@@ -26,9 +26,10 @@ namespace ReworkPro
             _controller = controller;
 
             // Load current values
-            KpTextBox.Text = controller.Kp.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
-            KiTextBox.Text = controller.Ki.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
-            KdTextBox.Text = controller.Kd.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+            // Unrounded, because Apply writes all three boxes back, edited or not.
+            KpTextBox.Text = controller.Kp.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            KiTextBox.Text = controller.Ki.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            KdTextBox.Text = controller.Kd.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // This summary uses the current culture, unlike the text boxes, so its decimal
             // separator can differ from the one the boxes expect.
             CurrentValuesText.Text = $"Kp: {controller.Kp:F2}  Ki: {controller.Ki:F2}  Kd: {controller.Kd:F2}";

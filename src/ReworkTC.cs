@@ -406,17 +406,18 @@ namespace ReworkPro
         {
             StopStatusPolling();
             _pollCancellation = new CancellationTokenSource();
+            CancellationToken token = _pollCancellation.Token;
             _pollTask = Task.Run(async () =>
             {
                 int consecutiveFailures = 0;
                 bool connectionLostNotified = false;
-                // The token source is read through the field on each pass, so the loop relies on
-                // StopStatusPolling being the only code that replaces or clears it.
-                while (!_pollCancellation.Token.IsCancellationRequested)
+                // The loop keeps its own token, so a loop that outlives StopStatusPolling's wait
+                // still ends on its own cancellation and never picks up a later loop's source.
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
-                        await Task.Delay(1000, _pollCancellation.Token);
+                        await Task.Delay(1000, token);
 
                         if (RequestStatus())
                         {
@@ -445,7 +446,7 @@ namespace ReworkPro
                                 // Does not return until the link is back or polling is cancelled.
                                 // ConnectionLost fires once per outage, after the fifth failed
                                 // attempt.
-                                if (await TryRecoverConnectionAsync(_pollCancellation.Token, onAttemptsExhausted: () =>
+                                if (await TryRecoverConnectionAsync(token, onAttemptsExhausted: () =>
                                 {
                                     if (!connectionLostNotified)
                                     {
@@ -468,7 +469,7 @@ namespace ReworkPro
                     catch (OperationCanceledException) { break; }
                     catch { }
                 }
-            }, _pollCancellation.Token);
+            }, token);
         }
 
         /// <summary>

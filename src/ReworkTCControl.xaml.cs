@@ -30,8 +30,10 @@ namespace ReworkPro
             _uiTimer.Tick += (s, e) => RefreshUI();
             _uiTimer.Start();
 
-            // Force initial draw
-            Loaded += (s, e) => RefreshUI();
+            // Force initial draw. The timer stops while the control is out of its window and
+            // runs again when it is back.
+            Loaded += (s, e) => { _uiTimer.Start(); RefreshUI(); };
+            Unloaded += (s, e) => _uiTimer.Stop();
 
         
 

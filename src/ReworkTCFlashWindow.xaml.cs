@@ -459,8 +459,11 @@ namespace ReworkPro
             _flashUtils.ProgressUpdated -= OnFlashProgressUpdated;
             _flashUtils.PercentageUpdated -= OnFlashPercentageUpdated;
             
-            // Cleanup temporary files
-            FlashUtils.CleanupTempFiles();
+            // A running flash is cancelled. Its own finally removes the temporary files once
+            // esptool is gone; removing them now would pull them from under the write.
+            _cancellationTokenSource?.Cancel();
+            if (!_isFlashing)
+                FlashUtils.CleanupTempFiles();
             
             base.OnClosed(e);
         }
