@@ -59,8 +59,13 @@ namespace ReworkPro
             }
             finally
             {
-                DialogResult = Success;
-                Close();
+                // A window the user already closed has cancelled the detection and takes no
+                // dialog result.
+                if (!_cts.IsCancellationRequested)
+                {
+                    DialogResult = Success;
+                    Close();
+                }
             }
         }
 

@@ -208,9 +208,9 @@ namespace ReworkPro
 
         private void Dialog_DeviceRenamed(DeviceInfo device, string previousName, string newName)
         {
-            // Name matching is case-insensitive. A rename that only changes case is skipped
-            // entirely, including the step entries and grid header.
-            if (string.IsNullOrWhiteSpace(previousName) || string.Equals(previousName, newName, StringComparison.OrdinalIgnoreCase))
+            // Bridge names and headers match case-insensitively, step entries case-sensitively, so
+            // a rename that only changes case still renames them all.
+            if (string.IsNullOrWhiteSpace(previousName) || previousName == newName)
                 return;
 
             foreach (var step in _profileSteps)
@@ -279,6 +279,13 @@ namespace ReworkPro
             catch { }
 
             _devices.Remove(device);
+            // Columns bind by position in each step's list, so the ones after the removed device
+            // move down with their entries.
+            foreach (var d in _devices)
+            {
+                if (ProfileDataGrid?.Columns.FirstOrDefault(c => c.Header as string == d.Name) is DataGridTextColumn column)
+                    column.Binding = new System.Windows.Data.Binding($"DeviceTemperatures[{_devices.IndexOf(d)}].Temperature");
+            }
             MarkDirty();
 
             if (StatusText != null)
@@ -324,6 +331,9 @@ namespace ReworkPro
                 }).ToList()
             };
             _profileSteps.Insert(selectedIndex, newStep);
+            // A step inserted at or before the running one moves the running one down.
+            if (_isRunning && selectedIndex <= _currentStepIndex)
+                _currentStepIndex++;
             MarkDirty();
             if (StatusText != null)
                 StatusText.Text = "Step inserted";
@@ -473,8 +483,8 @@ namespace ReworkPro
 
         private void SkipButton_Click(object sender, RoutedEventArgs e)
         {
-            // Skipping adds the current step's full estimate to the elapsed process ticks. Ticks
-            // it already counted are added again, so the progress bar can jump ahead.
+            // Skipping adds the part of the current step's estimate that has not yet been counted
+            // to the elapsed process ticks.
             if (!_isRunning || _currentStepIndex < 0 || _currentStepIndex >= _profileSteps.Count)
                 return;
 
@@ -482,7 +492,7 @@ namespace ReworkPro
             currentStep.IsCurrent = false;
             currentStep.IsCompleted = true;
             if (_currentStepIndex < _stepTotalTicks.Count)
-                _elapsedProcessTicks += _stepTotalTicks[_currentStepIndex];
+                _elapsedProcessTicks += Math.Max(0, _stepTotalTicks[_currentStepIndex] - _rampTicksElapsed - _dwellElapsedSeconds);
 
             _currentStepIndex++;
             if (_currentStepIndex >= _profileSteps.Count)
@@ -556,9 +566,7 @@ namespace ReworkPro
             _lastProcessedSecond = (int)_processStopwatch.Elapsed.TotalSeconds - 1;
 
             // The stopwatch is not reset here. A second run continues the same clock unless the
-            // timer text was clicked to reset it. Resetting it during a run makes the elapsed
-            // seconds fall below _lastProcessedSecond, and no seconds are processed until it
-            // catches up again.
+            // timer text was clicked to reset it.
             if (!_processStopwatch.IsRunning)
                 _processStopwatch.Start();
 
@@ -862,7 +870,8 @@ namespace ReworkPro
                 return;
             }
 
-            for (int s = _lastProcessedSecond + 1; s <= currentSecond; s++)
+            // The catch-up stops once a second has finished the process.
+            for (int s = _lastProcessedSecond + 1; s <= currentSecond && _isRunning; s++)
             {
                 AdvanceProcessOneSecond();
             }
@@ -1173,9 +1182,9 @@ namespace ReworkPro
             if (TemperatureCanvas == null) return;
 
             int tempStep = 20;
-            // The label range is rounded up. For example, 143 becomes 153.3 and the step is 25, so
-            // the labels are 0, 25, ... 150. The labels do not follow the maxTemp scale used for
-            // the lines.
+            // The label range is rounded up to pick the step. For example, 143 becomes 153 and the
+            // step is 25. Labels stop at the lines' own scale, so 143 gives 0, 25, ... 125.
+            decimal lineMaxTemp = maxTemp;
             if (maxTemp > 100)
             {
                 maxTemp = (maxTemp / 10 + 1) * 10;
@@ -1185,13 +1194,13 @@ namespace ReworkPro
                     tempStep = 50;
             }
 
-            int tempSteps = (int)(maxTemp / tempStep) + 1;
+            int tempSteps = (int)(lineMaxTemp / tempStep) + 1;
 
             for (int i = 0; i < tempSteps; i++)
             {
-                // The fraction i/(tempSteps-1) spreads the grid lines evenly from bottom to top.
-                // tempSteps is at least 6, so this never divides by zero.
-                double temp = (double)i / (tempSteps - 1);
+                // Each grid line sits at its label's value on the scale the lines are drawn with,
+                // which is at least 100.
+                double temp = (double)(i * tempStep) / (double)lineMaxTemp;
                 double tempY = topPadding + graphHeight - (graphHeight * temp);
 
                 var gridLine = new Line
@@ -1768,9 +1777,10 @@ namespace ReworkPro
 
             _currentWorkspacePath = null;
             _currentWorkspaceName = null;
-            _isDirty = false;
+            // The name is cleared first, because its text change marks the workspace dirty.
             if (ProfileNameBox != null)
                 ProfileNameBox.Text = string.Empty;
+            _isDirty = false;
             UpdateWorkspaceTitle();
 
             if (StatusText != null)
@@ -1873,9 +1883,8 @@ namespace ReworkPro
             if (!_isRunning)
                 return 0;
 
-            // Process ticks not yet elapsed include the current step's remaining ticks. Adding
-            // inStepRemaining on top counts that part twice, so the estimate reads high while a
-            // step is in progress.
+            // Process ticks not yet elapsed already include the current step's remaining ticks, so
+            // the step's own remainder is the estimate only when no process total was computed.
             int totalReadyTicksRemaining = _totalProcessTicks > 0
                 ? Math.Max(0, _totalProcessTicks - _elapsedProcessTicks)
                 : 0;
@@ -1898,7 +1907,7 @@ namespace ReworkPro
                     break;
             }
 
-            return totalReadyTicksRemaining + inStepRemaining;
+            return _totalProcessTicks > 0 ? totalReadyTicksRemaining : inStepRemaining;
         }
 
         private static string FormatDuration(TimeSpan span)
@@ -1915,7 +1924,12 @@ namespace ReworkPro
                 MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (result == MessageBoxResult.Yes)
             {
+                // A running clock runs on from zero, and the tick loop counts from there.
+                bool clockRunning = _processStopwatch.IsRunning;
                 _processStopwatch.Reset();
+                _lastProcessedSecond = -1;
+                if (clockRunning)
+                    _processStopwatch.Start();
                 UpdateProcessStatusText();
             }
         }

@@ -41,9 +41,10 @@ namespace ReworkPro
             var controller = _device.GetController();
             if (controller != null)
             {
-                KpBox.Text = controller.Kp.ToString("F2");
-                KiBox.Text = controller.Ki.ToString("F2");
-                KdBox.Text = controller.Kd.ToString("F2");
+                // Unrounded and in the invariant form the Set buttons parse.
+                KpBox.Text = controller.Kp.ToString(CultureInfo.InvariantCulture);
+                KiBox.Text = controller.Ki.ToString(CultureInfo.InvariantCulture);
+                KdBox.Text = controller.Kd.ToString(CultureInfo.InvariantCulture);
                 MaxPowerBox.Text = controller.MaxPower.ToString();
                 SetPointBox.Text = controller.SetPoint.ToString();
             }
@@ -475,9 +476,10 @@ namespace ReworkPro
                 }
 
                 // The used set includes the chosen master's current slave list, since only this
-                // device is skipped when it is built.
+                // device is skipped when it is built. A device already linked to that master
+                // finds its own link there, which is no conflict.
                 var usedSlaves = GetUsedSlaveDevices();
-                if (usedSlaves.Contains(_device.Name))
+                if (usedSlaves.Contains(_device.Name) && !string.Equals(_device.BridgeMasterDeviceName, masterDevice.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     MessageBox.Show($"Device '{_device.Name}' is already being used as a slave and cannot be selected again.", "Bridge Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
