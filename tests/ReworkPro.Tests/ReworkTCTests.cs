@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Ports;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -144,6 +146,44 @@ namespace ReworkPro.Tests
             Assert.True(Wait.Until(() => restored, 15000));
             Assert.False(board.IsReconnecting);
             Assert.True(board.IsOpen);
+        }
+
+        [Fact]
+        public void DisconnectDuringAStatusReadThatHangsEndsThePollLoopCleanly()
+        {
+            using var link = new SerialLink();
+            using var device = new SerialPort(link.DeviceEnd) { NewLine = "\n", ReadTimeout = 10000 };
+            device.Open();
+            Exception? pollLoopFault = null;
+            EventHandler<UnobservedTaskExceptionEventArgs> onFault = (s, e) => pollLoopFault ??= e.Exception.InnerException;
+            TaskScheduler.UnobservedTaskException += onFault;
+            try
+            {
+                // The test is the board here: it answers the connect and the first poll, then
+                // falls silent, so the next poll waits out its 2 s read.
+                var answering = Task.Run(() =>
+                {
+                    for (int i = 0; i < 2; i++)
+                    {
+                        while (device.ReadLine().Trim() != "STATUS") { }
+                        device.WriteLine("TEMP:25.0 SETPOINT:0 ENABLED:0");
+                    }
+                });
+                using var board = new ReworkTC(link.ProgramEnd);
+                Assert.True(answering.Wait(5000));
+                while (device.ReadLine().Trim() != "STATUS") { }
+
+                board.Disconnect();
+                Assert.False(board.IsOpen);
+                Thread.Sleep(500);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Null(pollLoopFault);
+            }
+            finally
+            {
+                TaskScheduler.UnobservedTaskException -= onFault;
+            }
         }
     }
 }
