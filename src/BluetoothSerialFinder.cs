@@ -24,18 +24,18 @@ namespace ReworkPro
             foreach (var port in ports)
             {
                 // Try 115200 first, then 9600.
-                if (IsEsp32OnPort(port, 115200))
+                if (IsEsp32OnPort(port, ProbeBaud))
                 {
-                    SelectedSpeed = 115200;
+                    SelectedSpeed = ProbeBaud;
                     Thread.Sleep(100); // Give port time to fully close
                     return port;
                 }
                 // Wait before trying the next speed
                 Thread.Sleep(300);
                 
-                if (IsEsp32OnPort(port, 9600))
+                if (IsEsp32OnPort(port, SecondaryProbeBaud))
                 {
-                    SelectedSpeed = 9600;
+                    SelectedSpeed = SecondaryProbeBaud;
                     Thread.Sleep(100); // Give port time to fully close
                     return port;
                 }

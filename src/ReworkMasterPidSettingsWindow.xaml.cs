@@ -80,7 +80,7 @@ namespace ReworkPro
         private void LoadAvailableBaudRates()
         {
             BaudRateBox.Items.Clear();
-            foreach (int rate in new[] { 115200, 9600 })
+            foreach (int rate in ReworkTC.CandidateBaudRates)
             {
                 BaudRateBox.Items.Add(new System.Windows.Controls.ComboBoxItem
                 {
