@@ -815,7 +815,7 @@ namespace ReworkPro
 
         private void DrawPIDValues(int width, int height)
         {
-            DrawText(250, 40, $"P: {Rail.CurrentPIDPValue.ToString()} I: {Rail.CurrentPIDIValue.ToString()} D: {Rail.CurrentPIDDValue.ToString()}", Brushes.IndianRed, 15, false);
+            DrawText(250, 40, $"P: {Rail.CurrentPIDPValue} I: {Rail.CurrentPIDIValue} D: {Rail.CurrentPIDDValue}", Brushes.IndianRed, 15, false);
         }
 
         private void DrawCurrentProfile(int width, int height)
@@ -832,7 +832,7 @@ namespace ReworkPro
 
             for (int i = 0; i < ProfileSteps.Count; i++)
             {
-                if ((ProfileSteps[i].IsValid()))
+                if (ProfileSteps[i].IsValid())
                 {
                     // Ramp time is the temperature change divided by the ramp rate in degrees per
                     // second. For example, going from 0 to 150 at 1.5 takes 100 seconds. The
@@ -896,7 +896,7 @@ namespace ReworkPro
 
             for (int i = 0; i < ProfileSteps.Count; i++)
             {
-                if ((ProfileSteps[i].IsValid()))
+                if (ProfileSteps[i].IsValid())
                 {
                     // This uses the same sum as DrawCurrentProfile: ramp seconds, truncated, plus
                     // dwell seconds for each valid step, starting from 0 degrees. For example, 0
@@ -1066,7 +1066,7 @@ namespace ReworkPro
             }
         }
 
-        private void DrawTemperatureSegment(int v1, int v2, int cycle, int width, int height, int graphSize, SolidColorBrush brush)
+        private void DrawTemperatureSegment(int startValue, int endValue, int cycle, int width, int height, int graphSize, SolidColorBrush brush)
         {
             // Each history sample is one pixel wide and the newest sample is at the right edge.
             // Segments that would land left of x=40 are skipped so they do not cover the axis
@@ -1079,8 +1079,8 @@ namespace ReworkPro
 
             // Values are clamped to 0..260 so a line never goes past the 300-pixel plot height or
             // below its bottom edge.
-            int temperature1 = Math.Clamp(v1, 0, 260);
-            int temperature2 = Math.Clamp(v2, 0, 260);
+            int temperature1 = Math.Clamp(startValue, 0, 260);
+            int temperature2 = Math.Clamp(endValue, 0, 260);
 
             Line line = new Line
             {
@@ -1860,7 +1860,7 @@ namespace ReworkPro
                 string jsonContent = sr.ReadToEnd();
                 try
                 {
-                    profiles = (List<ExtendedProfile>?)JsonSerializer.Deserialize(jsonContent, typeof(List<ExtendedProfile>));
+                    profiles = JsonSerializer.Deserialize<List<ExtendedProfile>>(jsonContent);
                 }
                 catch
                 {
@@ -1892,13 +1892,13 @@ namespace ReworkPro
                         {
                             ExtendedProfile existingProfile = ps.FetchExtendedProfile(importedProfile.Name);
 
-                            MessageBoxResult result2 = MessageBox.Show(this,
+                            MessageBoxResult overwriteAnswer = MessageBox.Show(this,
                                 "Overwrite profile " + existingProfile.Name + "?",
                                 "Profile already exists",
                                 MessageBoxButton.YesNo,
                                 MessageBoxImage.Warning);
 
-                            if (result2 != MessageBoxResult.Yes)
+                            if (overwriteAnswer != MessageBoxResult.Yes)
                             {
                                 // Detach so SaveChanges doesn't write back the existing profile.
                                 ps.Entry(existingProfile).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
