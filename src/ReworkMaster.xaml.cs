@@ -956,14 +956,14 @@ namespace ReworkPro
 
                 // Fractional accumulation: add ramp delta per second.
                 _rampAccumulators[device] += step.Ramp;
-                int stepOfSpInt = (int)Math.Floor(_rampAccumulators[device]);
+                int wholeDegrees = (int)Math.Floor(_rampAccumulators[device]);
 
-                if (stepOfSpInt >= 1)
+                if (wholeDegrees >= 1)
                 {
                     // Keeps only the fractional remainder, so the long-run rate matches Ramp even
                     // though each move is a whole degree.
-                    _rampAccumulators[device] -= stepOfSpInt; // carry forward remainder
-                    int newSp = currentSp + direction * stepOfSpInt;
+                    _rampAccumulators[device] -= wholeDegrees; // carry forward remainder
+                    int newSp = currentSp + direction * wholeDegrees;
 
                     // Holdback logic: clamp set point against actual temperature.
                     if (step.Holdback > 0)
@@ -1853,7 +1853,7 @@ namespace ReworkPro
             {
                 ProcessPhase.Ramping => "Ramping Up",
                 ProcessPhase.Dwelling => "Dwell",
-                _ => _isRunning ? "Idle" : "Idle"
+                _ => "Idle"
             };
 
             string stepNameText = "";
@@ -1863,7 +1863,7 @@ namespace ReworkPro
             }
 
             if (ProcessTimeText != null)
-                ProcessTimeText.Text = FormatDuration(total) ?? "";
+                ProcessTimeText.Text = FormatDuration(total);
 
             if (StepTimeText != null)
                 StepTimeText.Text = "Step Time: " + FormatDuration(stepTime);
@@ -1872,7 +1872,7 @@ namespace ReworkPro
                 RemainingTimeText.Text = "Est. Remaining: " + FormatDuration(TimeSpan.FromSeconds(Math.Max(0, remainingSeconds)));
 
             if (CurrentStateText != null)
-                CurrentStateText.Text = stateText ?? "";
+                CurrentStateText.Text = stateText;
 
             if (CurrentStepName != null)
                 CurrentStepName.Text = stepNameText;
