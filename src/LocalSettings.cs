@@ -233,7 +233,7 @@ namespace ReworkPro
                 return null;
             // Returns null for unparsable text instead of throwing. The value is written in
             // round-trip "o" format by SetLastGriftTime.
-            return DateTime.TryParse(value, out var dt) ? dt : (DateTime?)null;
+            return DateTime.TryParse(value, out var dt) ? dt : null;
         }
 
         internal void SetLastGriftTime(DateTime dateTime)
