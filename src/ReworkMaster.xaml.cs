@@ -177,7 +177,7 @@ namespace ReworkPro
             var column = new DataGridTextColumn
             {
                 Header = device.Name,
-                Binding = new System.Windows.Data.Binding($"DeviceTemperatures[{_devices.IndexOf(device)}].Temperature"),
+                Binding = DeviceTemperatureBinding(device),
                 Width = 80
             };
             ProfileDataGrid.Columns.Add(column);
@@ -188,6 +188,12 @@ namespace ReworkPro
                 // in them until it is edited.
                 step.SetTemperature(device.Name, 0);
             }
+        }
+
+        // A device's column shows the entry at the device's position in each step's list.
+        private System.Windows.Data.Binding DeviceTemperatureBinding(DeviceInfo device)
+        {
+            return new System.Windows.Data.Binding($"DeviceTemperatures[{_devices.IndexOf(device)}].Temperature");
         }
 
         private void DeviceBox_Click(object sender, RoutedEventArgs e)
@@ -284,7 +290,7 @@ namespace ReworkPro
             foreach (var d in _devices)
             {
                 if (ProfileDataGrid?.Columns.FirstOrDefault(c => c.Header as string == d.Name) is DataGridTextColumn column)
-                    column.Binding = new System.Windows.Data.Binding($"DeviceTemperatures[{_devices.IndexOf(d)}].Temperature");
+                    column.Binding = DeviceTemperatureBinding(d);
             }
             MarkDirty();
 
@@ -1200,7 +1206,7 @@ namespace ReworkPro
             {
                 // Each grid line sits at its label's value on the scale the lines are drawn with,
                 // which is at least 100.
-                double temp = (double)(i * tempStep) / (double)lineMaxTemp;
+                double temp = i * tempStep / (double)lineMaxTemp;
                 double tempY = topPadding + graphHeight - (graphHeight * temp);
 
                 var gridLine = new Line
@@ -1885,9 +1891,7 @@ namespace ReworkPro
 
             // Process ticks not yet elapsed already include the current step's remaining ticks, so
             // the step's own remainder is the estimate only when no process total was computed.
-            int totalReadyTicksRemaining = _totalProcessTicks > 0
-                ? Math.Max(0, _totalProcessTicks - _elapsedProcessTicks)
-                : 0;
+            int totalReadyTicksRemaining = Math.Max(0, _totalProcessTicks - _elapsedProcessTicks);
 
             int inStepRemaining;
             switch (_phase)
